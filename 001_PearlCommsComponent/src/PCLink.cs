@@ -88,6 +88,7 @@ namespace PearlCommsComponent
 		public PCLink(StreamController Stream)
 		{
 			datalink=new DataLink(this);
+			Port=Stream.Port;
 		}
 
 		void DataLinkClient.DoEvents()

@@ -30,12 +30,9 @@ namespace PearlCommsComponent
         public COMPort()
         {
             port.Handshake = Handshake.None;
-            port.DiscardNull = false;
             // Reads wait up to one second and writes up to five seconds before throwing a
             // TimeoutException.
             port.ReadTimeout = 1000;
-            // DataReceived fires as soon as a single byte arrives.
-            port.ReceivedBytesThreshold = 1;
             port.WriteTimeout = 5000;
         }
 

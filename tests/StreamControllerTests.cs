@@ -1,0 +1,26 @@
+using System.IO.Ports;
+using PearlCommsComponent;
+using Xunit;
+
+namespace PearlComms.Tests
+{
+    public class StreamControllerTests
+    {
+        [Fact]
+        public void SetPortPicksTheLinkByNameAndListsNoUsbHere()
+        {
+            var stream = new StreamController();
+
+            Assert.Equal(SerialPort.GetPortNames(), stream.GetUsbAndComPortNames());
+            Assert.Null(stream.SetPort(""));
+
+            var com = Assert.IsType<COMPort>(stream.SetPort("COM7"));
+            Assert.Equal("COM7", com.PortName);
+            Assert.Equal(InterfaceType.Serial, stream.InterfaceType);
+
+            var usb = Assert.IsType<USBStream>(stream.SetPort("USB 1234"));
+            Assert.Equal("1234", usb.UserRequestedSerialNumber);
+            Assert.Equal(InterfaceType.USB, stream.InterfaceType);
+        }
+    }
+}

@@ -281,10 +281,13 @@ namespace PearlCommsComponent
             transferred = 0;
         }
         /// <summary>
-        /// Closes the link as soon as an abort is seen, so no later step leaves the port open.
+        /// Closes the link as soon as an abort is seen, so no later step leaves the port open. A
+        /// Stop pressed on the Updater aborts the link here.
         /// </summary>
         private bool Aborted()
         {
+            if (_updater != null && _updater.IsInterrupted())
+                pclink.Abort();
             if (pclink.Aborted())
             {
                 pclink.Close();

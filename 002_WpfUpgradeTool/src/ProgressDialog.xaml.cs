@@ -103,6 +103,11 @@ namespace WpfUpgradeTool
             return this._info;
         }
 
+        public bool IsInterrupted()
+        {
+            return this._isCancelled;
+        }
+
         public void OnUpdateStatusMessage(string message)
         {
             if (this.Dispatcher.Thread != Thread.CurrentThread)

@@ -110,9 +110,8 @@ namespace PearlCommsComponent
                 return false;
             }
             if (progress != null) progress.Maximum = entry.size;
-            // File.OpenWrite does not truncate, so an older, longer local file keeps its trailing
-            // bytes.
-            using (FileStream stm = File.OpenWrite(dstfilepath))
+            // File.Create empties an older local file, so none of its bytes stay behind.
+            using (FileStream stm = File.Create(dstfilepath))
             {
                 if (FileOpen(srcfilepath, "r"))
                 {

@@ -30,7 +30,9 @@ namespace PearlComms.Tests
         [Fact]
         public void IdentityGivesInfoVersionDetailsAndSerial()
         {
-            var pclink = panel.Connect();
+            var stream = new StreamController();
+            stream.SetPort(PanelFixture.ComName);
+            var pclink = new PCLink(stream);
             string info = "", details = "";
             double version = 0;
             char draft = ' ';

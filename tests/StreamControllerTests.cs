@@ -1,4 +1,5 @@
 using System.IO.Ports;
+using System.Threading;
 using PearlCommsComponent;
 using Xunit;
 
@@ -21,6 +22,12 @@ namespace PearlComms.Tests
             var usb = Assert.IsType<USBStream>(stream.SetPort("USB 1234"));
             Assert.Equal("1234", usb.UserRequestedSerialNumber);
             Assert.Equal(InterfaceType.USB, stream.InterfaceType);
+            // A typed name too short for the COM prefix keeps the port chosen before.
+            Assert.Same(usb, stream.SetPort("CO"));
+            // With no device to write to, the reports are dropped and Write returns.
+            var writer = new Thread(() => usb.Write(new byte[] { 0x10, 0x02 })) { IsBackground = true };
+            writer.Start();
+            Assert.True(writer.Join(5000));
         }
     }
 }

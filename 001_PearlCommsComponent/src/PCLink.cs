@@ -593,8 +593,11 @@ namespace PearlCommsComponent
 			cmd[1]=0x04;
 
 			byte[] resp=null;
-			// On a link failure this returns without calling Close, unlike the other commands.
-			if (!Transact(cmd,ref resp)) return false;
+			if (!Transact(cmd,ref resp))
+			{
+				Close();
+				return false;
+			}
 			Close();
 
 			if (Aborted())
@@ -761,7 +764,7 @@ namespace PearlCommsComponent
 			FileClose();
 
 			exists=false;
-			byte[] cmd=new byte[3+filepath.Length+1];
+			byte[] cmd=new byte[2+filepath.Length+1];
 			cmd[0]=0x01;
 			cmd[1]=0x05;
 			InsertString(cmd,2,filepath);
@@ -914,7 +917,7 @@ namespace PearlCommsComponent
 			Close();
 			if (Aborted()) return true;
 
-			if (resp[0]!=0x03 && resp[1]!=0x01)
+			if (resp[0]!=0x03 || resp[1]!=0x01)
 			{
 				return false;
 			}
@@ -1083,6 +1086,8 @@ namespace PearlCommsComponent
 			if (resp[0]!=0x01)
 			{
 				MessageBox.Show("Failed to add file/path");
+				Abort();
+				return false;
 			}
 
 			return true;
@@ -1106,6 +1111,8 @@ namespace PearlCommsComponent
 			if (resp[0]!=0x01)
 			{
 				MessageBox.Show("Failed to add file/path");
+				Abort();
+				return false;
 			}
 
 			if (data==null) data=new SyncProgressData();

@@ -260,7 +260,7 @@ namespace PearlCommsComponent
            
 
             // does it start with COM (above the [Enumerated] Serial port)?
-            if ( port_name.Substring(0, 3) == "COM")
+            if ( port_name.StartsWith("COM"))
             {
                 serial_port.PortName = port_name;
                 port = serial_port;

@@ -33,6 +33,7 @@ namespace PearlCommsComponent
 
         private bool myReadDeviceDetected;
         private bool myWriteDeviceDetected;
+        private bool myClosed;
         private string myDevicePathName;
 
         private SafeFileHandle ReadhidHandle;
@@ -65,6 +66,8 @@ namespace PearlCommsComponent
             this.myWriteDeviceDetected = false;
             USBPollingTimer = new System.Timers.Timer(1);
             USBPollingTimer.Elapsed += new ElapsedEventHandler(USBPollingTimer_Elapsed);
+            // Fires once per Start, so ReadUSB never runs twice at once; ReadUSB starts it again.
+            USBPollingTimer.AutoReset = false;
             USBPollingTimer.Enabled = false;
             // Builds the device list once. Units plugged in later need a new instance before they
             // show up.
@@ -123,6 +126,7 @@ namespace PearlCommsComponent
 
         public void Close()
         {
+            myClosed = true;
             CloseUSBInterface();
         }
 
@@ -135,23 +139,28 @@ namespace PearlCommsComponent
         {
             byte[] temp = null;
 
-            //need to break into 63 byte packets but must not exceed - HID_REPORT_SIZE = 65 bytes 
-            //(2 report ID bytes + Max of 63 data bytes).
-            for (int j = 0; j < buffer.Length; j += 63)
+            // Holds TxQueue until the reports are sent, so the timer thread's CloseUSBInterface
+            // waits instead of closing the handle or clearing the queue mid-transmit.
+            lock (TxQueue)
             {
-                if (j + 63 < buffer.Length)
+                //need to break into 63 byte packets but must not exceed - HID_REPORT_SIZE = 65 bytes 
+                //(2 report ID bytes + Max of 63 data bytes).
+                for (int j = 0; j < buffer.Length; j += 63)
                 {
-                    temp = new byte[63];
-                    Buffer.BlockCopy(buffer, j, temp, 0, 63);
+                    if (j + 63 < buffer.Length)
+                    {
+                        temp = new byte[63];
+                        Buffer.BlockCopy(buffer, j, temp, 0, 63);
+                    }
+                    else
+                    {
+                        temp = new byte[(buffer.Length - j)];
+                        Buffer.BlockCopy(buffer, j, temp, 0, (buffer.Length - j));
+                    }
+                    TxQueue.Enqueue(temp);
                 }
-                else
-                {
-                    temp = new byte[(buffer.Length - j)];
-                    Buffer.BlockCopy(buffer, j, temp, 0, (buffer.Length - j));
-                }
-                TxQueue.Enqueue(temp);
+                TransmitBytes();
             }
-            TransmitBytes();
         }
 
         /// <summary>
@@ -213,21 +222,27 @@ namespace PearlCommsComponent
         private void CloseUSBInterface()
         {
             Debug.WriteLine("CloseUSBInterface");
-            StopTimers();
-            CloseReadCommunications();
-            CloseWriteCommunications();
-            // Drains only the number of bytes that were queued when it started. The poll timer is
-            // already stopped, so none are added meanwhile.
-            int qty = RxQueue.Count;
-            int n = 0;
-            do
+            lock (TxQueue)
             {
-                byte d;
-                if (RxQueue.TryDequeue(out d))
-                    n++;
+                StopTimers();
+                CloseReadCommunications();
+                CloseWriteCommunications();
+                // Drains at most the number of bytes that were queued when it started, and stops
+                // early when a Read on the caller's thread has taken some. The poll timer is
+                // already stopped, so none are added meanwhile.
+                int qty = RxQueue.Count;
+                int n = 0;
+                do
+                {
+                    byte d;
+                    if (RxQueue.TryDequeue(out d))
+                        n++;
+                    else
+                        break;
+                }
+                while (n < qty);
+                TxQueue.Clear();
             }
-            while (n < qty);
-            TxQueue.Clear();
         }
 
         private bool StartUSBInterface()
@@ -249,6 +264,7 @@ namespace PearlCommsComponent
 
         private void StartTimers()
         {
+            myClosed = false;
             USBPollingTimer.Start();
         }
 
@@ -260,7 +276,7 @@ namespace PearlCommsComponent
         private void ReadUSB()
         {
             // Stops the timer while reading, so elapsed events do not overlap. It restarts only
-            // after the read loop ends.
+            // after the read loop ends, and not once Close has been called.
             USBPollingTimer.Stop();
 
             int BytesRead;
@@ -306,7 +322,8 @@ namespace PearlCommsComponent
                 }
             }
 
-            USBPollingTimer.Start();
+            if (!myClosed)
+                USBPollingTimer.Start();
 
         }
 
@@ -318,8 +335,8 @@ namespace PearlCommsComponent
             byte[] MessageToSend = new byte[HID_REPORT_SIZE];
             bool TransferSuccessful;
             for (int i = 0; i < HID_REPORT_SIZE; i++) MessageToSend[i] = 0;
-            // While the write handle cannot be opened, this loop keeps retrying without a limit,
-            // because nothing is dequeued.
+            // When the write handle cannot be opened, the queued reports are dropped, so only the
+            // missing ACK shows the failure.
             while (TxQueue.Count > 0)
             {
                 if (!myWriteDeviceDetected)
@@ -341,6 +358,10 @@ namespace PearlCommsComponent
                     // The result is not checked, so a failed report is dropped silently and only
                     // the missing ACK shows the failure.
                     TransferSuccessful = MyHid.SendOutputReportViaControlTransfer(WritehidHandle, outputReportBuffer);
+                }
+                else
+                {
+                    TxQueue.Clear();
                 }
             }
         }
@@ -408,6 +429,10 @@ namespace PearlCommsComponent
                                 {
                                     ReadhidHandle.Close();
                                 }
+                            }
+                            else
+                            {
+                                ReadhidHandle.Close();
                             }
                         }
                         MemberIndex = MemberIndex + 1;
@@ -491,6 +516,10 @@ namespace PearlCommsComponent
                                     ReadhidHandle.Close();
                                 }
                             }
+                            else
+                            {
+                                ReadhidHandle.Close();
+                            }
                         }
                         MemberIndex = MemberIndex + 1;
                     } while (!myReadDeviceDetected && !(MemberIndex == functionClassDeviceInterfacePathNames.Length));
@@ -565,6 +594,10 @@ namespace PearlCommsComponent
                                     myWriteDeviceDetected = false;
                                     WritehidHandle.Close();
                                 }
+                            }
+                            else
+                            {
+                                WritehidHandle.Close();
                             }
                         }
                         MemberIndex = MemberIndex + 1;

@@ -93,7 +93,7 @@ namespace WpfUpgradeTool
             Mouse.OverrideCursor = Cursors.Wait;
             InitializePorts();
             Thread.Sleep(1000);
-            Mouse.OverrideCursor = Cursors.Arrow;
+            Mouse.OverrideCursor = null;
     
         }
         private void CommandBinding_CanExecute_ConfirmCmd(object sender, CanExecuteRoutedEventArgs e)

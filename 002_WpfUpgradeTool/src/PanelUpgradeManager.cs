@@ -195,7 +195,7 @@ namespace WpfUpgradeTool
                     Thread.Sleep(100);
                 }
                 
-                Mouse.OverrideCursor = Cursors.Arrow;
+                Mouse.OverrideCursor = null;
                 if (!info.Equals(String.Empty))
                     rslt = true;
 

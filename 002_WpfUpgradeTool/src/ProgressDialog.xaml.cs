@@ -29,7 +29,7 @@ namespace WpfUpgradeTool
             this.InitializeComponent();
 
             this.Title = title;
-            lblInfo.Text = title;
+            lblInfo.Text = info;
             
             progressBar1.IsIndeterminate = true;
             btnStop.Visibility = Visibility.Hidden;
@@ -44,6 +44,7 @@ namespace WpfUpgradeTool
                 // A new Thread is foreground by default, so it keeps the process alive until the
                 // worker method returns.
                 var thread = new Thread(() => _worker(this));
+                this._isRunning = true;
                 thread.Start();
             }
 
@@ -89,8 +90,10 @@ namespace WpfUpgradeTool
             }
      
 
+            this._isRunning = false;
             this.progressBar1.Visibility = System.Windows.Visibility.Collapsed;
-            this.lblProgressInfo.Content = "NOT Completed";
+            if (!this._isCancelled)
+                this.lblProgressInfo.Content = "Completed";
            this.btnStop.Visibility = System.Windows.Visibility.Collapsed;
     
             if (this._autoClose)
@@ -119,6 +122,9 @@ namespace WpfUpgradeTool
                 null);
                 return;
             }
+            // Once Stop is pressed the dialog keeps showing the cancelled state.
+            if (this._isCancelled)
+                return;
             progressBar1.IsIndeterminate = true;
 
             this.lblProgressInfo.Content = message;
@@ -135,6 +141,9 @@ namespace WpfUpgradeTool
                 null);
                 return;
             }
+            // Once Stop is pressed the dialog keeps showing the cancelled state.
+            if (this._isCancelled)
+                return;
          
             // The Stop button stays hidden until the first progress update arrives.
             btnStop.Visibility = Visibility.Visible;
@@ -158,6 +167,9 @@ namespace WpfUpgradeTool
                 null);
                 return;
             }
+            // Once Stop is pressed the dialog keeps showing the cancelled state.
+            if (this._isCancelled)
+                return;
 
         
             btnStop.Visibility = Visibility.Visible;

@@ -35,7 +35,7 @@ namespace WpfUpgradeTool
             _stream = stream;
             this.Title = UpgraderStrings.txtCommPortSel;
             //Localization
-            lblAvailablePorts.Content = UpgraderStrings.txtAvailbalePorts;
+            lblAvailablePorts.Content = UpgraderStrings.txtAvailablePorts;
             textBlock1.Text = UpgraderStrings.txtcheckConnection;
             txtCancel.Text = UpgraderStrings.txtCancel;
             txtConfirm.Text = UpgraderStrings.txtConfirm;
@@ -71,14 +71,11 @@ namespace WpfUpgradeTool
 
         private string GetComPortFromRegistry()
         {
-            string portname = string.Empty;
            RegistryKey ck = Registry.CurrentUser;
 
             string key = ck.Name + "\\SOFTWARE\\Notifier\\Pearl Tools\\SelectedComPort";
 
-            portname = (string)Registry.GetValue(key, "SelectedComPort", null);
-
-            return portname;
+            return (string)Registry.GetValue(key, "SelectedComPort", null);
         }
 
         private void SetComPortToRegistry(string selectedComPort)

@@ -149,12 +149,7 @@ namespace WpfUpgradeTool
             
 
             string key = ck.Name + "\\SOFTWARE\\Notifier\\Pearl Tools\\PanelUpgradeFolder";
-            string etherLossCondition = string.Empty;
-
-            etherLossCondition = (string)Registry.GetValue(key, "PanelUpgradeFolder", null);
-
-         
-            return etherLossCondition;
+            return (string)Registry.GetValue(key, "PanelUpgradeFolder", null);
         }
 
         private void SetPanelUpgradeFolderToRegistry(string panelUpgradeFolder)
@@ -230,7 +225,6 @@ namespace WpfUpgradeTool
          {
              if (updater != null)
              {
-                 string info = updater.GetDialogInfo();
                  bool rslt = false;
 
                  rslt = Start(this.GetUpgradeFolderFromRegistry(), updater);
@@ -427,12 +421,12 @@ namespace WpfUpgradeTool
          {
              bool rslt = true;
            
-             var fbd = new System.Windows.Forms.OpenFileDialog();
+             var ofd = new System.Windows.Forms.OpenFileDialog();
 
-             fbd.DefaultExt = ".HEX";
-             fbd.Filter    = "Intel HEX (*.hex)|*.hex|All files (*.*)|*.*";
-             fbd.FilterIndex = 1;
-             fbd.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+             ofd.DefaultExt = ".HEX";
+             ofd.Filter    = "Intel HEX (*.hex)|*.hex|All files (*.*)|*.*";
+             ofd.FilterIndex = 1;
+             ofd.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
              string savedPath = GetLibFilePathFromRegistry();
              // This is null on first run, so the Documents folder stays as the start directory.
              if (savedPath != null)
@@ -440,15 +434,15 @@ namespace WpfUpgradeTool
                  FileInfo fi = new FileInfo(savedPath);
                  if (Directory.Exists(fi.DirectoryName))
                  {
-                     fbd.InitialDirectory = fi.DirectoryName;
+                     ofd.InitialDirectory = fi.DirectoryName;
                  }
              }
 
-             if (fbd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+             if (ofd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
              {
                  try
                  {
-                     string fileName = fbd.FileName;
+                     string fileName = ofd.FileName;
                      FileInfo fi = new FileInfo(fileName);
                     
                      // Opening with FileShare.None fails if anyone else holds the file. Any
@@ -458,7 +452,7 @@ namespace WpfUpgradeTool
                          MessageBox.Show(UpgraderStrings.txtFileInUse);
                          return false;
                      }
-                     if (RightVersionConirmed(fbd.FileName))
+                     if (RightVersionConfirmed(ofd.FileName))
                      {
                          this.SetLibFilePathToRegistry(fi.FullName);
                         
@@ -485,7 +479,7 @@ namespace WpfUpgradeTool
          /// Names containing "v1_05" or "v1_06" pass silently. Any other name, such as "v1_07" or
          /// "V1_05" (Contains is case-sensitive), needs the user's confirmation.
          /// </summary>
-         bool RightVersionConirmed(string fileName)
+         bool RightVersionConfirmed(string fileName)
          {
              bool answer = false;
              if (fileName.Contains("v1_05") || fileName.Contains("v1_06"))
@@ -541,12 +535,7 @@ namespace WpfUpgradeTool
 
 
              string key = ck.Name + "\\SOFTWARE\\Notifier\\Pearl Tools\\LibUpgradePath";
-             string etherLossCondition = string.Empty;
-
-             etherLossCondition = (string)Registry.GetValue(key, "LibUpgradePath", null);
-
-
-             return etherLossCondition;
+             return (string)Registry.GetValue(key, "LibUpgradePath", null);
          }
 
          private void SetLibFilePathToRegistry(string libUpgradeFilePath)
@@ -575,7 +564,6 @@ namespace WpfUpgradeTool
          {
              if (updater != null)
              {
-                 string info = updater.GetDialogInfo();
                  bool rslt = false;
               
                  updater.UpdateIndeterminateStep("Please wait... ");

@@ -61,7 +61,7 @@ namespace WpfUpgradeTool
                 this.DialogResult = true;
         }
 
-        private void Disablecontrols()
+        private void DisableControls()
         {
             this.progressBar1.Visibility = System.Windows.Visibility.Collapsed;
             this.lblProgressInfo.Content = "NOT Completed";
@@ -70,7 +70,7 @@ namespace WpfUpgradeTool
         }
         private void btnStop_Click(object sender, RoutedEventArgs e)
         {
-            this.Disablecontrols();
+            this.DisableControls();
             
             this._isCancelled = true;
             this._isRunning = false;

@@ -6,7 +6,7 @@ namespace WpfUpgradeTool
     internal static class UpgraderStrings
     {
         internal const string txtCommPortSel = "Communication Port Selection";
-        internal const string txtAvailbalePorts = "Available ports:";
+        internal const string txtAvailablePorts = "Available ports:";
         internal const string txtcheckConnection = "Check that the panel is connected, then select its port.";
         internal const string txtCancel = "Cancel";
         internal const string txtConfirm = "Confirm";

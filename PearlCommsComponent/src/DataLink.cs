@@ -129,7 +129,7 @@ namespace PearlCommsComponent
             int resp_len = 0;
             // The checksum starts from STX and ends with ETX, matching CreateMessage, so both ends
             // cover the same bytes. The escape DLEs are never added to it.
-            checksum = crc_16((byte)Ascii.STX, (ushort)(0));
+            checksum = crc_16((byte)Ascii.STX, 0);
             while (!eot_reached)
             {
                 if (!Read(ref c))
@@ -215,7 +215,7 @@ namespace PearlCommsComponent
         /// </summary>
         private ushort crc_16(byte c, ushort checksum)
         {
-            ushort a = (ushort)c;
+            ushort a = c;
             a ^= (ushort)(checksum >> 8);
             ushort b = (ushort)(a >> 4);
             a ^= b;
@@ -319,7 +319,7 @@ namespace PearlCommsComponent
 
             result[0] = (byte)Ascii.DLE;
             result[1] = (byte)Ascii.STX;
-            checksum = crc_16((byte)Ascii.STX, (ushort)0);
+            checksum = crc_16((byte)Ascii.STX, 0);
             int n = 2;
             foreach (byte c in buffer)
             {

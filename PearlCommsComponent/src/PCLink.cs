@@ -739,7 +739,7 @@ namespace PearlCommsComponent
 			byte[] cmd=new byte[2+pathname.Length+1];
 			cmd[0]=0x01;
 			cmd[1]=0x0c;
-			int i=InsertString(cmd,2,pathname);
+			InsertString(cmd,2,pathname);
 
 			byte[] resp=null;
 			if (!Transact(cmd,ref resp))
@@ -1431,10 +1431,9 @@ namespace PearlCommsComponent
 			byte[] cmd=new byte[2+filepath.Length+1];
 			cmd[0]=0x02;
 			cmd[1]=0x05;
-			int i=InsertString(cmd,2,filepath);
+			InsertString(cmd,2,filepath);
 
-			bool val=Send(cmd);
-			return val;
+			return Send(cmd);
 		}
 
 		/// <summary>

@@ -269,10 +269,10 @@ namespace PearlCommsComponent
             else
             {
                 // is it a USB Device (above the USB Interface)
-                if (port_name.StartsWith("USB "))
+                if (port_name.StartsWith(USBStream.USBPortNamePrefix))
                 {
                     // strip "USB" out before pulling the serial from the end.
-                    usb_port.UserRequestedSerialNumber = port_name.Substring("USB ".Length);
+                    usb_port.UserRequestedSerialNumber = port_name.Substring(USBStream.USBPortNamePrefix.Length);
                     port = usb_port;
                     SelectedInterface = InterfaceType.USB;
                 }

@@ -345,7 +345,6 @@ namespace PearlCommsComponent
                 }
                 if (myWriteDeviceDetected)
                 {
-                    TempBytes = new byte[TxQueue.Peek().Length];
                     TempBytes = TxQueue.Dequeue();
                     outputReportBuffer[0] = 0;
                     // The report ID is 0 and byte 1 holds the payload length. The tail is zeroed,

@@ -603,7 +603,7 @@ namespace WpfUpgradeTool
          {
              // For a file "lib.hex" this sends "\rFlashULD 0:\UPGRADE\lib.hex\r" to the panel
              // console.
-             string command = "\r" + "FlashULD 0:\\UPGRADE\\" + filename + "\r";
+             string command = "\r" + "FlashULD " + DestFolder + "\\" + filename + "\r";
 
              this.pclink.ClearAbort();
 
